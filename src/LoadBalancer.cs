@@ -226,7 +226,7 @@ namespace Torvonix.LoadBalancing
             }
             else
             {
-                return initialUri.Substring(0, initialUri.IndexOf("/Services/"));
+                return initialUri.Substring(0, initialUri.IndexOf("/Services/", StringComparison.OrdinalIgnoreCase));
             }
         }
 
@@ -240,19 +240,22 @@ namespace Torvonix.LoadBalancing
             Uri address = new Uri(string.Format("{0}/api/hosts?tenant={1}&isenabled=true&date={2}", this.m_baseAddress, this.m_tenantName, DateTime.Now.Ticks));
             HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(address);
             // The event makes this method synchronous. Callers such as Start and the connect
-            // handler continue only after the table is replaced or the error is reported.
+            // handler continue only after the table is replaced or the error is reported or thrown.
             ManualResetEvent msre = new ManualResetEvent(false);
+            Exception failure = null;
 
             request.BeginGetResponse(
                 (IAsyncResult ar) =>
                 {
                     try
                     {
-                        Stream result = ((HttpWebResponse)request.EndGetResponse(ar)).GetResponseStream();
-
-                        List<int> weights;
-                        List<string> endpoints = ParseResults(result, out weights);
-                        this.UpdateLoadBalancingTable(endpoints, weights);
+                        // Closing the stream releases the response and its connection.
+                        using (Stream result = ((HttpWebResponse)request.EndGetResponse(ar)).GetResponseStream())
+                        {
+                            List<int> weights;
+                            List<string> endpoints = ParseResults(result, out weights);
+                            this.UpdateLoadBalancingTable(endpoints, weights);
+                        }
                     }
                     catch (Exception exception)
                     {
@@ -262,7 +265,9 @@ namespace Torvonix.LoadBalancing
                         }
                         else
                         {
-                            throw exception;
+                            // Thrown to the caller after WaitOne: thrown here, on a pool thread, it
+                            // would end the process.
+                            failure = exception;
                         }
                     }
                     finally
@@ -275,6 +280,10 @@ namespace Torvonix.LoadBalancing
                 request);
 
             msre.WaitOne();
+            if (failure != null)
+            {
+                throw failure;
+            }
         }
 
         /// <summary>

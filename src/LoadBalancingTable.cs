@@ -88,14 +88,14 @@ namespace Torvonix.LoadBalancing
         /// <returns>next endpoint</returns>
         public string GetNextEndpoint()
         {
-            // An empty pool answers null without taking the lock.
-            if (this.endpoints.Length == 0)
-            {
-                return null;
-            }
-
             lock (this.lockObject)
             {
+                // An empty pool answers null.
+                if (this.endpoints.Length == 0)
+                {
+                    return null;
+                }
+
                 // Interleaved weighted round-robin. Each full pass over the hosts lowers the
                 // threshold by the common divisor, and a host is returned only while its weight
                 // reaches the threshold. With weights A=4, B=2 and C=2 (max 4, gcd 2) the cycle is
@@ -134,8 +134,17 @@ namespace Torvonix.LoadBalancing
             {
                 this.endpoints = endpoints.ToArray();
 
-                // Only the address list is replaced while weights are kept. The position is pulled
-                // back inside the new length so the next step cannot index past the end.
+                // Only the address list is replaced while weights are kept. A host beyond the kept
+                // weights gets weight 1, the least a host counts as, so every index has a weight.
+                if (this.weights.Length < this.endpoints.Length)
+                {
+                    this.weights = this.weights.Concat(Enumerable.Repeat(1, this.endpoints.Length - this.weights.Length)).ToArray();
+                    this.m_MaxWeight = this.weights.Max();
+                    this.m_GreatestCommonDivisor = GreatestCommonDivisor(this.weights);
+                }
+
+                // The position is pulled back inside the new length so the next step cannot index
+                // past the end.
                 if (this.position >= this.endpoints.Length)
                 {
                     this.position = 0;

@@ -84,6 +84,7 @@ namespace Torvonix.LoadBalancing.Tests
             this.Invalidate(Host("a", 1));
 
             Assert.Equal("http://Gateway", loadBalancer.GetNextEndpoint("http://Gateway/Services/Orders"));
+            Assert.Equal("http://gateway", loadBalancer.GetNextEndpoint("http://gateway/services/orders"));
             Assert.Equal("http://a", loadBalancer.GetNextEndpoint("http://gateway/Services/Other"));
             Assert.Equal("http://a", loadBalancer.GetNextEndpoint());
         }
@@ -111,6 +112,12 @@ namespace Torvonix.LoadBalancing.Tests
             await loadBalancer.Start(() => called = true, null);
             Assert.True(called);
             Assert.Equal(new[] { "http://host-a:8080", "http://host-a:8080", "http://host-b:8080", "http://host-c:8080", "http://host-a:8080" }, Next(loadBalancer, 5));
+
+            // Without a transport a failed fetch faults the returned task, and the callback does not run.
+            called = false;
+            LoadBalancer unreachable = new LoadBalancer(new LoadBalancerConfig { Address = "localhost", Port = FreePort() }, "alpha", LoadBalancer.EndpointType.WebApi, LoadBalancer.EndpointProtocol.Http);
+            await Assert.ThrowsAsync<WebException>(() => unreachable.Start(() => called = true, null));
+            Assert.False(called);
         }
 
         [Fact]
