@@ -13,9 +13,9 @@ namespace Torvonix.LoadBalancing.Interfaces
         /// <summary>
         /// Gets the next endpoint
         /// </summary>
-        /// <param name="next">next endpoint</param>
+        /// <param name="initialUri">initial uri</param>
         /// <returns>LoadBalanced endpoint</returns>
-        string GetNextEndpoint(string next);
+        string GetNextEndpoint(string initialUri);
 
         /// <summary>
         /// Gets the next endpoint
