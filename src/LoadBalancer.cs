@@ -165,13 +165,13 @@ namespace Torvonix.LoadBalancing
                 // The payload is an object keyed by tenant name, and each value is that tenant's
                 // host list.
                 JObject response = JsonConvert.DeserializeObject<JObject>(message.Data);
-                JToken all = null;
+                JToken tenantHosts = null;
 
                 // A message without this tenant still triggers a full fetch, so the pool is not
                 // left stale.
-                if (response.TryGetValue(this.m_tenantName, out all))
+                if (response.TryGetValue(this.m_tenantName, out tenantHosts))
                 {
-                    List<LoadBalancingHost> responseHosts = all.ToObject<List<LoadBalancingHost>>();
+                    List<LoadBalancingHost> responseHosts = tenantHosts.ToObject<List<LoadBalancingHost>>();
 
                     List<int> weights;
                     List<string> endpoints = ParseResults(responseHosts, out weights);
@@ -241,7 +241,7 @@ namespace Torvonix.LoadBalancing
             HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(address);
             // The event makes this method synchronous. Callers such as Start and the connect
             // handler continue only after the table is replaced or the error is reported or thrown.
-            ManualResetEvent msre = new ManualResetEvent(false);
+            ManualResetEvent responseHandled = new ManualResetEvent(false);
             Exception failure = null;
 
             request.BeginGetResponse(
@@ -274,12 +274,12 @@ namespace Torvonix.LoadBalancing
                     {
                         // Set in finally so that WaitOne returns even when the request or parsing
                         // fails.
-                        msre.Set();
+                        responseHandled.Set();
                     }
                 },
                 request);
 
-            msre.WaitOne();
+            responseHandled.WaitOne();
             if (failure != null)
             {
                 throw failure;
