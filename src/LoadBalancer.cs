@@ -250,7 +250,7 @@ namespace Torvonix.LoadBalancing
                     try
                     {
                         // Closing the stream releases the response and its connection.
-                        using (Stream result = ((HttpWebResponse)request.EndGetResponse(ar)).GetResponseStream())
+                        using (Stream result = request.EndGetResponse(ar).GetResponseStream())
                         {
                             List<int> weights;
                             List<string> endpoints = ParseResults(result, out weights);
