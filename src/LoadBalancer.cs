@@ -98,7 +98,7 @@ namespace Torvonix.LoadBalancing
         /// </summary>
         /// <param name="thingsToDoAfterInitialize">action to execute after initialize</param>
         /// <param name="guiDispatcher">gui dispatcher</param>
-        /// <returns>LoadBalancer</returns>
+        /// <returns>the task of the first fetch</returns>
         public Task Start(Action thingsToDoAfterInitialize, Dispatcher guiDispatcher)
         {
             // The first fetch runs on a pool thread, not the caller's. The returned task finishes
